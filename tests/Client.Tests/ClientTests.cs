@@ -38,7 +38,7 @@ public class ClientTests
         return output.Result;
     }
 
-    // Greets, then answers every line until the client disconnects; returns what it received.
+    // Greets, then answers every line until the client disconnects, adding each to received.
     static Action<StreamReader, StreamWriter, Socket> Echo(List<string> received) => (reader, writer, _) =>
     {
         writer.WriteLine("ciao");
