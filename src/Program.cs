@@ -54,6 +54,11 @@ namespace Client
                     }
                     writer.WriteLine(msg);
                     string? response = reader.ReadLine();
+                    if (response == null)
+                    {
+                        Console.WriteLine("Server morto");
+                        return;
+                    }
                     Console.WriteLine(response);
                 }
             }
